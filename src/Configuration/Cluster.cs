@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+using LaserTrack.Processing;
+
+namespace Configuration
+{
+    public sealed class Cluster
+    {
+        public Vec2 Centroid;        // centroid
+        public Vec2 MeanPoint;       // centroid (alias)
+        public int PointCount;
+        public double Diameter;
+        public int FirstIndex;
+        public int LastIndex;
+        public int SortKey;
+        public int ClusterId;
+    }
+}
