@@ -335,7 +335,7 @@ namespace Configuration
                 mappers.Add((i, new BeamMapper(screens[i]), mask));
             }
 
-            int minHits = Project.Tracker.MinHits;
+            int minHits = Project.Tracker.MinAgeToOutput;
             var paths = new List<LaserPath>();
             var tracks = new List<Track2>();
             foreach (Track track in Context.GetTracks())

@@ -88,14 +88,14 @@ public static class SelfTest
         pt.SetSettings(new TrackerSettings { Kalman = 0, Smoothing = 0, MaxMoveMm = 1000, DeathFrames = 5 });
         pt.Update(new List<Cluster> { CreateDetection(1000, 1000) }, 1.0 / 60, 1);
         pt.Update(new List<Cluster> { CreateDetection(1050, 1000) }, 1.0 / 60, 17);
-        check("パススルー出力", pt.GetTracks()[0].Smoothed.DistanceTo(new Vec2(1050, 1000)) < 1e-6, pt.GetTracks()[0].Smoothed.ToString());
+        check("パススルー出力", pt.GetTracks()[0].estimate.DistanceTo(new Vec2(1050, 1000)) < 1e-6, pt.GetTracks()[0].estimate.ToString());
 
         // 不動のクラスタ: 平滑化ありでも真値に収束する
         var sm = new TrackManager();
         sm.SetSettings(new TrackerSettings { Kalman = 0.5, Smoothing = 0.3, MaxMoveMm = 1000, DeathFrames = 5 });
         for (int i = 0; i < 40; i++)
             sm.Update(new List<Cluster> { CreateDetection(500, 500) }, 1.0 / 60, 1 + i * 17);
-        check("平滑化収束", sm.GetTracks()[0].Smoothed.DistanceTo(new Vec2(500, 500)) < 2.0, sm.GetTracks()[0].Smoothed.ToString());
+        check("平滑化収束", sm.GetTracks()[0].estimate.DistanceTo(new Vec2(500, 500)) < 2.0, sm.GetTracks()[0].estimate.ToString());
 
         // ジッター低減: ノイズ入りクラスタを配信し、後半 100 フレームの最大ジッターと RMS で評価する
         var rawJ = new TrackManager();
@@ -111,7 +111,7 @@ public static class SelfTest
             if (i >= 100)
             {
                 double dr = p.DistanceTo(new Vec2(500, 500));
-                double ds = rawJ.GetTracks()[0].Smoothed.DistanceTo(new Vec2(500, 500));
+                double ds = rawJ.GetTracks()[0].estimate.DistanceTo(new Vec2(500, 500));
                 jMaxRaw = System.Math.Max(jMaxRaw, dr);
                 jMaxSmo = System.Math.Max(jMaxSmo, ds);
                 jSumRaw += dr * dr; jSumSmo += ds * ds; jCount++;
@@ -127,7 +127,7 @@ public static class SelfTest
         for (int i = 0; i < 80; i++)
             jump.Update(new List<Cluster> { CreateDetection(i * 10.0, 0) }, 1.0 / 60, 1 + i * 16);
         var trueLast = new Vec2(790, 0);
-        double lag = trueLast.DistanceTo(jump.GetTracks()[0].Smoothed);
+        double lag = trueLast.DistanceTo(jump.GetTracks()[0].estimate);
         check("ジャンプ追従", lag < 60.0, StringCodec.Decode("Njo7YA==") + lag.ToString(fmt) + StringCodec.Decode("NzY="));
     }
     static void TestPose(System.Action<string, bool, string> check)
@@ -308,7 +308,7 @@ public static class SelfTest
         });
         s.Screens.Clear();
         s.Screens.Add(new ScreenConfig { Name = StringCodec.Decode("CTgu"), CenterX = 10, WidthMm = 2000, PixelW = 1920, PixelH = 1080, Shape = Polarity.Negative, MarginMm = 25, SensorIndices = { 0 } });
-        s.Output.Target = StringCodec.Decode("dT0zMnEkCQUf");
+        s.Output.RawOscAddress = StringCodec.Decode("dT0zMnEkCQUf");
         s.Tracker.Kalman = 0.7; s.Tracker.Smoothing = 0.4;
 
         string path = Path.Combine(Path.GetTempPath(), StringCodec.Decode("NjovOCwrEgABCEkWAwsOHQ8YGEANAB4XGxRaHwUYFg=="));
@@ -346,7 +346,7 @@ public static class SelfTest
         screen.CopyFrom(screenCopy);
         check("", screen.Name == StringCodec.Decode("Aw==") && System.Math.Abs(screen.CenterX - 99) < 1e-9 && screen.SensorIndices[0] == 0, "");
 
-        check("設定 往復 パフォーマンス", loaded.Output.Target == StringCodec.Decode("dT0zMnEkCQUf"), "");
+        check("設定 往復 パフォーマンス", loaded.Output.RawOscAddress == StringCodec.Decode("dT0zMnEkCQUf"), "");
 
         var normalized = new AppConfig().Normalize();
         check("", normalized.Screens.Count == 0, normalized.Screens.Count.ToString());
@@ -383,7 +383,7 @@ public static class SelfTest
         settings.Sensors.Add(new SensorConfig { Name = StringCodec.Decode("GA=="), SensorType = Alignment.Left });
         settings.Screens.Add(new ScreenConfig { Name = StringCodec.Decode("CQ=="), CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700, SensorIndices = { 0, 1 } });
         settings.Detection.MaxRangeMm = 1950;
-        settings.Output.OscEnabled = false;
+        settings.Output.RawOscEnabled = false;
         settings.Output.TouchEnabled = false;
         settings.Output.TuioEnabled = false;
         settings.Normalize();
@@ -391,7 +391,7 @@ public static class SelfTest
         var pipeline = new TrackEngine(settings);
         int frames = 0, maxContacts = 0, onScreen = 0;
         var ids = new HashSet<int>();
-        pipeline.FrameReady(r =>
+        pipeline.FrameReady += (r =>
         {
             Interlocked.Increment(ref frames);
             maxContacts = Math.Max(maxContacts, r.Tracks.Count);
@@ -411,7 +411,7 @@ public static class SelfTest
                 pipeline.AddEmitter(new ScreenConfig { CenterX = 0, CenterY = 1850, WidthMm = 500, HeightMm = 500, SensorIndices = { 0, 1 } });
                 pipeline.RemoveEmitter(1);
                 pipeline.AddShape(new SensorZone { Mode = ZoneMode.Exclusion, CenterX = -1000, WidthMm = 100, HeightMm = 100, Sensors = { 0 } });
-                if (pipeline.ShapeCount() > 4) pipeline.RemoveShape(0);
+                if (pipeline.ShapeCount > 4) pipeline.RemoveShape(0);
             }
         });
         churn.Start();
@@ -439,14 +439,14 @@ public static class SelfTest
         settings.Screens.Add(new ScreenConfig { Name = StringCodec.Decode("Gw=="), CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700, SensorIndices = { 0 } });
         settings.Screens.Add(new ScreenConfig { Name = StringCodec.Decode("GXYzKTY6Eg=="), CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700, SensorIndices = { 1 } });
         settings.Detection.MaxRangeMm = 1950;
-        settings.Output.OscEnabled = false;
+        settings.Output.RawOscEnabled = false;
         settings.Output.TouchEnabled = false;
         settings.Output.TuioEnabled = false;
         settings.Normalize();
 
         var pipeline = new TrackEngine(settings);
         int onA = 0, onOther = 0, onEmpty = 0;
-        pipeline.FrameReady(r => { foreach (var ct in r.Tracks) {
+        pipeline.FrameReady += (r => { foreach (var ct in r.Tracks) {
             if (ct.LastFrame == 0) onA++; else if (ct.LastFrame == 1) onOther++; else if (ct.LastFrame == 2) onEmpty++; } });
         pipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
         pipeline.AddEmitter(new ScreenConfig { Name = "", CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700 });
@@ -466,13 +466,13 @@ public static class SelfTest
         check("", legacy.Screens[0].SensorIndices.Count == 1 && legacy.Screens[0].SensorIndices[0] == 0,
             StringCodec.Decode("AQ==") + string.Join(StringCodec.Decode("dg=="), legacy.Screens[0].SensorIndices) + StringCodec.Decode("Bw=="));
         legacy.Detection.MaxRangeMm = 1950;
-        legacy.Output.OscEnabled = false;
+        legacy.Output.RawOscEnabled = false;
         legacy.Output.TouchEnabled = false;
         legacy.Output.TuioEnabled = false;
 
         var legacyPipeline = new TrackEngine(legacy);
         int onLegacy = 0;
-        legacyPipeline.FrameReady(r => { foreach (var ct in r.Tracks) { if (ct.LastFrame == 0) onLegacy++; } });
+        legacyPipeline.FrameReady += (r => { foreach (var ct in r.Tracks) { if (ct.LastFrame == 0) onLegacy++; } });
         legacyPipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
         Thread.Sleep(1500);
         legacyPipeline.Dispose();
@@ -498,7 +498,7 @@ public static class SelfTest
         settings.Screens.Clear();
         settings.Screens.Add(new ScreenConfig { CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700, SensorIndices = { 0 } });
         settings.Detection.MaxRangeMm = 1950;
-        settings.Output.OscEnabled = false;
+        settings.Output.RawOscEnabled = false;
         settings.Output.TouchEnabled = false;
         settings.Output.TuioEnabled = false;
         settings.Normalize();
