@@ -22,20 +22,15 @@ public sealed class OscMessage
         return this;
     }
 
-    public OscMessage Add(int value)
-    {
-        _tags.Append('i');
-        Span<byte> b = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(b, value);
-        _args.AddRange(b.ToArray());
-        return this;
-    }
+    public OscMessage Add(int value) => Add('i', value);
 
-    public OscMessage Add(float value)
+    public OscMessage Add(float value) => Add('f', BitConverter.SingleToInt32Bits(value));
+
+    private OscMessage Add(char tag, int bits)
     {
-        _tags.Append('f');
+        _tags.Append(tag);
         Span<byte> b = stackalloc byte[4];
-        BinaryPrimitives.WriteSingleBigEndian(b, value);
+        BinaryPrimitives.WriteInt32BigEndian(b, bits);
         _args.AddRange(b.ToArray());
         return this;
     }
