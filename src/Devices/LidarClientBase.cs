@@ -88,8 +88,8 @@ namespace Devices
             foreach (string line in lines)
             {
                 int colon = line.IndexOf(':');
-                int end = line.LastIndexOf(';');
-                if (colon < 0 || end < colon) continue;
+                int end = colon < 0 ? -1 : line.IndexOf(';', colon);
+                if (end < 0) continue;
                 if (!int.TryParse(line.AsSpan(colon + 1, end - colon - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value))
                     continue;
                 switch (line.Substring(0, colon))

@@ -62,11 +62,11 @@ public sealed class ScipLidarServer : IDisposable
                 if (command.Length == 0) continue;
                 string reply = command + "\n" + Line("00");
                 if (command == "VV")
-                    reply += Line("VEND:stand-in") + Line("PROD:SCIP2 stand-in") + Line("PROT:SCIP 2.0");
+                    reply += Line("VEND:stand-in", ";") + Line("PROD:SCIP2 stand-in", ";") + Line("PROT:SCIP 2.0", ";");
                 else if (command == "PP")
-                    reply += Line($"DMIN:{_geometry.MinRange}") + Line($"DMAX:{_geometry.MaxRange}") + Line($"ARES:{_geometry.StepsPerRevolution}")
-                           + Line($"AMIN:{_geometry.FirstStep}") + Line($"AMAX:{_geometry.LastStep}") + Line($"AFRT:{_geometry.FrontStep}")
-                           + Line($"SCAN:{60000 / _geometry.PollIntervalMs}");
+                    reply += Line($"DMIN:{_geometry.MinRange}", ";") + Line($"DMAX:{_geometry.MaxRange}", ";") + Line($"ARES:{_geometry.StepsPerRevolution}", ";")
+                           + Line($"AMIN:{_geometry.FirstStep}", ";") + Line($"AMAX:{_geometry.LastStep}", ";") + Line($"AFRT:{_geometry.FrontStep}", ";")
+                           + Line($"SCAN:{60000 / _geometry.PollIntervalMs}", ";");
                 else if (command.StartsWith("MD") && command.Length >= 15)
                 {
                     scanning?.Cancel();
@@ -109,12 +109,12 @@ public sealed class ScipLidarServer : IDisposable
         catch { }
     }
 
-    /// <summary>A reply line: the text, its SCIP2 sum character and a line feed.</summary>
-    private static string Line(string text)
+    /// <summary>A reply line: the text, the end mark (a parameter line's ';', not summed), its SCIP2 sum character and a line feed.</summary>
+    private static string Line(string text, string end = "")
     {
         int sum = 0;
         foreach (char c in text) sum += c;
-        return text + (char)((sum & 0x3F) + 0x30) + "\n";
+        return text + end + (char)((sum & 0x3F) + 0x30) + "\n";
     }
 
     /// <summary>A value in SCIP2's 6-bit characters.</summary>

@@ -94,7 +94,8 @@ public class SourceTests
         var objects = new List<(Vec2, double)> { (new Vec2(0, 1000), 40), (new Vec2(-400, 1200), 40) };
         using var scanner = new ScipLidarServer(0, objects);
         var config = new AppConfig();
-        var sensor = new SensorConfig { SensorType = Alignment.Center, Host = "127.0.0.1", TcpPort = scanner.Port, PosX = 500, PosY = 200, RotationDeg = 90 };
+        // the serial model's preset: the contacts lie right only with the geometry that PP reads from the scanner
+        var sensor = new SensorConfig { SensorType = Alignment.Center, ModelPreset = SensorPresets.All[2].GetName(), Host = "127.0.0.1", TcpPort = scanner.Port, PosX = 500, PosY = 200, RotationDeg = 90 };
         config.Sensors.Add(sensor);
         config.Output.TuioEnabled = false;
         using var engine = new TrackEngine(config.Normalize());
@@ -102,6 +103,8 @@ public class SourceTests
         engine.FrameReady += r => last = r;
         await engine.ProcessAsync(0, default);
         Assert.Equal(Status.Running, engine.GetProcessor(0)!.GetState());
+        var graph = engine.GetProcessor(0)!.graph;
+        Assert.Equal((0, 1080, 1440), (graph.FirstStep, graph.LastStep, graph.StepsPerRevolution));
 
         Assert.True(await Helpers.WaitUntil(() => last?.Tracks.Count == 2));
         foreach (var (centre, _) in objects)
