@@ -61,7 +61,7 @@ public sealed class SensorConfig
         Name = o.Name; SensorType = o.SensorType; ModelPreset = o.ModelPreset;
         Host = o.Host; TcpPort = o.TcpPort;
         ComPort = o.ComPort; Baud = o.Baud; SendScip2Switch = o.SendScip2Switch;
-        PosX = o.PosX; PosY = o.PosY; RotationDeg = o.RotationDeg; Mirror = o.Mirror;
+        PosX = o.PosX; PosY = o.PosY; RotationDeg = o.RotationDeg; Mirror = o.Mirror; Enabled = o.Enabled;
         BilateralFilter = o.BilateralFilter;
         MaxTouchDeviationMm = o.MaxTouchDeviationMm;
         MinTouchSegments = o.MinTouchSegments;

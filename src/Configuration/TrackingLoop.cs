@@ -215,6 +215,7 @@ namespace Configuration
             if (feed == null) return;
             try { feed.FrameReceived -= OnFrame; } catch { }
             try { feed.MessageReceived -= OnFault; } catch { }
+            try { feed.LogReceived -= RelayLog; } catch { }
             try { feed.Dispose(); } catch { }
             Transport = null;
         }

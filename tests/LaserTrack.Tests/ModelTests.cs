@@ -62,7 +62,7 @@ public class ModelTests
     {
         var config = new AppConfig { MergeWorldMm = 222, Autoplay = true };
         config.Sensors.Add(new SensorConfig { Name = "A", SensorType = Alignment.Center, Host = "127.0.0.1", PosX = 123, RotationDeg = 30, Mirror = true });
-        config.Sensors.Add(new SensorConfig { Name = "B", SensorType = Alignment.Right, ComPort = "/dev/ttyACM0" });
+        config.Sensors.Add(new SensorConfig { Name = "B", SensorType = Alignment.Right, ComPort = "/dev/ttyACM0", Enabled = false });
         config.Screens.Add(new ScreenConfig { Shape = Polarity.Negative, MarginMm = 25, SensorIndices = { 1 } });
         config.Zones.Add(new SensorZone { Mode = ZoneMode.Inclusion, WidthMm = 300, RotationDeg = 15, Sensors = { 0 } });
         config.Zones.Add(new SensorZone { Mode = ZoneMode.Exclusion, Sensors = { 1 } });
@@ -83,6 +83,8 @@ public class ModelTests
             Assert.Equal(new[] { 0 }, loaded.Zones[0].Sensors);
             Assert.Equal("/p/{id}", loaded.Output.RawOscAddress);
             Assert.True(loaded.Autoplay && loaded.MergeWorldMm == 222);
+            loaded.Sensors[0].CopyFrom(loaded.Sensors[1]);
+            Assert.False(loaded.Sensors[0].Enabled);
         }
         finally { File.Delete(path); }
     }
