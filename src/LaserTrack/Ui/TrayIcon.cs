@@ -137,5 +137,6 @@ public sealed class TrayIcon : IDisposable
         _disposed = true;
         Hide();
         try { _source.RemoveHook(Hook); } catch { }
+        if (_data.hIcon != LoadIcon(IntPtr.Zero, (IntPtr)32512)) DestroyIcon(_data.hIcon);   // 추출한 아이콘만 해제(시스템 기본 아이콘은 공유)
     }
 }
