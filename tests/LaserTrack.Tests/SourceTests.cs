@@ -48,8 +48,8 @@ public class SourceTests
     public async Task Reconnect_AfterADropThenStopLeavesItIdle()
     {
         using var engine = new TrackEngine(Helpers.SimulatorConfig(1));
-        var logs = new List<string>();
-        engine.OnStatus += (message, _) => { lock (logs) logs.Add(message); };
+        int started = 0;
+        engine.OnStatus += (message, _) => { if (message.EndsWith("simulator started")) Interlocked.Increment(ref started); };
         await engine.ProcessAsync(0, default);
         var loop = engine.GetProcessor(0)!;
         var first = loop.Transport;
@@ -59,11 +59,10 @@ public class SourceTests
         Assert.True(await Helpers.WaitUntil(() => loop.GetState() == Status.Running));
         Assert.NotSame(first, loop.Transport);
         Assert.True(await Helpers.WaitUntil(() => loop.Result != null));
-        Func<int> started = () => { lock (logs) return logs.Count(m => m.EndsWith("simulator started")); };
-        int logged = started();
+        int logged = Volatile.Read(ref started);
         await first!.StartAsync(default);   // the dropped feed's log is no longer the loop's
         first.Dispose();
-        Assert.Equal(logged, started());
+        Assert.Equal(logged, Volatile.Read(ref started));
 
         engine.ResetProcessor(0);
         await Task.Delay(1200);
