@@ -11,9 +11,9 @@ namespace Configuration
     // 오류·무응답 시 재연결한다.
     public sealed class TrackingLoop : IDisposable
     {
-        public SensorConfig profile;
-        public int stage;
-        public ScanSettings graph;
+        public SensorConfig sensor;
+        public int sensorIndex;
+        public ScanSettings geometry;
 
         private readonly Func<ClusterOptions> _optionsProvider;
         private readonly Func<IReadOnlyList<SensorZone>> _zonesProvider;
@@ -44,15 +44,15 @@ namespace Configuration
             Func<IReadOnlyList<SensorZone>> zonesProvider,
             Func<bool> autoRestartProvider)
         {
-            profile = sensor;
-            stage = index;
+            this.sensor = sensor;
+            sensorIndex = index;
             _optionsProvider = optionsProvider;
             _zonesProvider = zonesProvider;
             _autoRestartProvider = autoRestartProvider;
-            graph = SensorPresets.ForModel(sensor.ModelPreset).GetScanSettings().Clone();
+            geometry = SensorPresets.ForModel(sensor.ModelPreset).GetScanSettings().Clone();
         }
 
-        public ClusterDetector GetSnapshot() => _detector;
+        public ClusterDetector GetDetector() => _detector;
 
         public ISensorFeed? Transport { get; private set; }
 
@@ -97,8 +97,8 @@ namespace Configuration
             SetStatus(restart ? Status.Stopping : Status.Starting);
             DetachTransport();
             _stopped = false;
-            graph = SensorPresets.ForModel(profile.ModelPreset).GetScanSettings().Clone();
-            var feed = SensorFactory.Create(profile, graph.Clone());
+            geometry = SensorPresets.ForModel(sensor.ModelPreset).GetScanSettings().Clone();
+            var feed = SensorFactory.Create(sensor, geometry.Clone());
             feed.LogReceived += RelayLog;
             feed.FrameReceived += OnFrame;
             feed.MessageReceived += OnFault;
@@ -112,7 +112,7 @@ namespace Configuration
                 DetachTransport();
                 throw;
             }
-            graph = feed.GetScanSettings().Clone();
+            geometry = feed.GetScanSettings().Clone();
             _lastSampleTick = Environment.TickCount64;
             _lastFrameTick = 0;
             _smoothedFps = 0;
@@ -132,7 +132,7 @@ namespace Configuration
                 _lastFrameTick = 0;
                 SetStatus(Status.Stopping);
             }
-            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + profile.Name + StringCodec.Decode("") + message, true);
+            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + sensor.Name + StringCodec.Decode("") + message, true);
             ScheduleRestart();
         }
 
@@ -140,7 +140,7 @@ namespace Configuration
         public void CheckWatchdog(long now)
         {
             if (_status != Status.Running) return;
-            long timeout = Math.Max(2500L, 6L * Math.Max(1, graph.PollIntervalMs));
+            long timeout = Math.Max(2500L, 6L * Math.Max(1, geometry.PollIntervalMs));
             long last = _lastSampleTick;
             if (last > 0 && now - last > timeout)
                 OnFault(StringCodec.Decode("NDR8OT8rAUFKFAURBQ8MBg1C"));
@@ -163,7 +163,7 @@ namespace Configuration
             Task.Run(async () =>
             {
                 int delay = 1000;
-                StatusChanged?.Invoke(StringCodec.Decode("AQ==") + profile.Name + StringCodec.Decode("B3s9KCowTRMHAAsLCAILHYjryg=="), false);
+                StatusChanged?.Invoke(StringCodec.Decode("AQ==") + sensor.Name + StringCodec.Decode("B3s9KCowTRMHAAsLCAILHYjryg=="), false);
                 while (_running && !token.IsCancellationRequested)
                 {
                     try
@@ -182,7 +182,7 @@ namespace Configuration
                         await RunAsync(attempt.Token, true);
                         if (_status == Status.Running)
                         {
-                            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + profile.Name + StringCodec.Decode("B3suOD0wDg8HABAAAkk="), false);
+                            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + sensor.Name + StringCodec.Decode("B3suOD0wDg8HABAAAkk="), false);
                             break;
                         }
                     }
@@ -241,7 +241,7 @@ namespace Configuration
             (int, Vec2)[] hits;
             try
             {
-                if (profile.BilateralFilter)
+                if (sensor.BilateralFilter)
                     ApplyBilateralFilter(frame);
 
                 var c = _optionsProvider();
@@ -250,26 +250,26 @@ namespace Configuration
                     MinRangeMm = c.MinRangeMm,
                     MaxRangeMm = c.MaxRangeMm,
                     MaxGapSteps = c.MaxGapSteps,
-                    MaxGapMm = profile.MaxTouchDeviationMm,
-                    MinClusterPoints = profile.MinTouchSegments,
+                    MaxGapMm = sensor.MaxTouchDeviationMm,
+                    MinClusterPoints = sensor.MinTouchSegments,
                     MaxClusterPoints = c.MaxClusterPoints,
                     MinWidthMm = c.MinWidthMm,
                     MaxWidthMm = c.MaxWidthMm
                 };
-                var detected = GetSnapshot().Detect(frame, graph, options);
+                var detected = GetDetector().Detect(frame, geometry, options);
                 var zones = _zonesProvider();
                 accepted = new List<Cluster>(detected.Count);
-                int sensorBit = stage < 31 ? 1 << stage : 0;
+                int sensorBit = sensorIndex < 31 ? 1 << sensorIndex : 0;
                 foreach (var cluster in detected)
                 {
-                    cluster.MeanPoint = profile.TransformPoint(cluster.Centroid);
-                    cluster.SortKey = stage;
+                    cluster.MeanPoint = sensor.TransformPoint(cluster.Centroid);
+                    cluster.SortKey = sensorIndex;
                     cluster.ClusterId = sensorBit;
-                    if (ZoneEvaluator.IsPointAllowed(cluster.MeanPoint, zones, stage))
+                    if (ZoneEvaluator.IsPointAllowed(cluster.MeanPoint, zones, sensorIndex))
                         accepted.Add(cluster);
                 }
-                accepted = FilterByAge(accepted, profile.MinTouchAge);
-                hits = GetSnapshot().Points.ToArray();
+                accepted = FilterByAge(accepted, sensor.MinTouchAge);
+                hits = GetDetector().Points.ToArray();
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace Configuration
         // 직전 프레임 점과 가장 가까운 것을 이어 연속 프레임 수를 세고, minAge 이상인 것만 남긴다.
         private List<Cluster> FilterByAge(List<Cluster> clusters, int minAge)
         {
-            double maxDistance = Math.Max(50.0, profile.MaxTouchDeviationMm * 2.0);
+            double maxDistance = Math.Max(50.0, sensor.MaxTouchDeviationMm * 2.0);
             var next = new List<(Vec2 point, int age)>(clusters.Count);
             var used = new bool[_previousPoints.Count];
             var result = minAge > 1 ? new List<Cluster>(clusters.Count) : clusters;
@@ -357,7 +357,7 @@ namespace Configuration
 
         private void RelayLog(string message, bool isError)
         {
-            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + profile.Name + StringCodec.Decode("B3s=") + message, isError);
+            StatusChanged?.Invoke(StringCodec.Decode("AQ==") + sensor.Name + StringCodec.Decode("B3s=") + message, isError);
         }
     }
 }

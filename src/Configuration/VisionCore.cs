@@ -101,7 +101,7 @@ namespace Configuration
                 try { _instances[index].Dispose(); } catch { }
                 _instances.RemoveAt(index);
                 Project.Sensors.RemoveAt(index);
-                for (int i = 0; i < _instances.Count; i++) _instances[i].stage = i;
+                for (int i = 0; i < _instances.Count; i++) _instances[i].sensorIndex = i;
             }
             lock (_zonesLock)
             {
@@ -274,9 +274,9 @@ namespace Configuration
             {
                 foreach (var loop in _instances)
                 {
-                    if (!loop.profile.Enabled) continue;
+                    if (!loop.sensor.Enabled) continue;
                     TrackSnapshot? result = loop.Result;
-                    long maxAge = Math.Max(250L, 4L * Math.Max(1, loop.graph.PollIntervalMs));
+                    long maxAge = Math.Max(250L, 4L * Math.Max(1, loop.geometry.PollIntervalMs));
                     if (result != null && nowTicks - result.lastTimestamp <= maxAge)
                         snapshot.AddRange(result.segments);
                 }
@@ -416,12 +416,12 @@ namespace Configuration
                     IReadOnlyList<Cluster>? clusters = result?.segments;
                     frames.Add(new ScanFrame
                     {
-                        Index = loop.stage,
-                        Label = loop.profile.Name,
+                        Index = loop.sensorIndex,
+                        Label = loop.sensor.Name,
                         IsEnabled = loop.IsActive(),
-                        IsSelected = loop.profile.Enabled,
-                        Source = loop.profile,
-                        Geometry = loop.graph,
+                        IsSelected = loop.sensor.Enabled,
+                        Source = loop.sensor,
+                        Geometry = loop.geometry,
                         Calibration = loop.GetState(),
                         Note = loop.StatusMessage,
                         Timestamp = loop.GetSmoothedFps(),

@@ -109,8 +109,8 @@ public class SourceTests
         engine.FrameReady += r => last = r;
         await engine.ProcessAsync(0, default);
         Assert.Equal(Status.Running, engine.GetProcessor(0)!.GetState());
-        var graph = engine.GetProcessor(0)!.graph;
-        Assert.Equal((0, 1080, 1440), (graph.FirstStep, graph.LastStep, graph.StepsPerRevolution));
+        var geometry = engine.GetProcessor(0)!.geometry;
+        Assert.Equal((0, 1080, 1440), (geometry.FirstStep, geometry.LastStep, geometry.StepsPerRevolution));
 
         Assert.True(await Helpers.WaitUntil(() => last?.Tracks.Count == 2));
         foreach (var (centre, _) in objects)
