@@ -238,7 +238,7 @@ namespace Configuration
             _lastFrameTick = _lastSampleTick;
 
             List<Cluster> accepted;
-            (int, Vec2)[] hits;
+            (int, Vec2)[] points;
             try
             {
                 if (sensor.BilateralFilter)
@@ -269,7 +269,7 @@ namespace Configuration
                         accepted.Add(cluster);
                 }
                 accepted = FilterByAge(accepted, sensor.MinTouchAge);
-                hits = GetDetector().Points.ToArray();
+                points = GetDetector().Points.ToArray();
             }
             catch
             {
@@ -278,9 +278,9 @@ namespace Configuration
 
             _result = new TrackSnapshot
             {
-                Output = frame,
-                segments = accepted,
-                hits = hits,
+                Frame = frame,
+                clusters = accepted,
+                points = points,
                 lastTimestamp = _lastSampleTick
             };
         }

@@ -278,7 +278,7 @@ namespace Configuration
                     TrackSnapshot? result = loop.Result;
                     long maxAge = Math.Max(250L, 4L * Math.Max(1, loop.geometry.PollIntervalMs));
                     if (result != null && nowTicks - result.lastTimestamp <= maxAge)
-                        snapshot.AddRange(result.segments);
+                        snapshot.AddRange(result.clusters);
                 }
             }
 
@@ -413,7 +413,7 @@ namespace Configuration
                 {
                     TrackSnapshot? result = loop.Result;
                     if (loop.IsActive()) live++;
-                    IReadOnlyList<Cluster>? clusters = result?.segments;
+                    IReadOnlyList<Cluster>? clusters = result?.clusters;
                     frames.Add(new ScanFrame
                     {
                         Index = loop.sensorIndex,
@@ -425,8 +425,8 @@ namespace Configuration
                         Calibration = loop.GetState(),
                         Note = loop.StatusMessage,
                         Timestamp = loop.GetSmoothedFps(),
-                        Scan = result?.Output,
-                        Points = result?.hits ?? Array.Empty<(int, Vec2)>(),
+                        Scan = result?.Frame,
+                        Points = result?.points ?? Array.Empty<(int, Vec2)>(),
                         Clusters = clusters ?? Array.Empty<Cluster>(),
                     });
                 }
@@ -543,9 +543,9 @@ namespace Configuration
     /// <summary>The latest result of one sensor loop.</summary>
     public sealed class TrackSnapshot
     {
-        public SampleFrame? Output;
+        public SampleFrame? Frame;
         public long lastTimestamp;
-        public List<Cluster> segments = new List<Cluster>();
-        public (int, Vec2)[] hits = Array.Empty<(int, Vec2)>();
+        public List<Cluster> clusters = new List<Cluster>();
+        public (int, Vec2)[] points = Array.Empty<(int, Vec2)>();
     }
 }
