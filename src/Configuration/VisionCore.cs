@@ -23,9 +23,9 @@ namespace Configuration
         private readonly object _zonesLock = new object();
         private readonly object _outputsLock = new object();
         private readonly List<IReportSink> _outputs = new List<IReportSink>();
-        private ZoneOutput? _zoneOutput;
-        private RecordOutput? _recordOutput;
-        private PreviewOutput? _previewOutput;
+        private ZoneOutput? _tuioOutput;
+        private RecordOutput? _rawOscOutput;
+        private PreviewOutput? _touchOutput;
         private readonly Thread _pumpThread;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private long _lastPumpTicks;
@@ -45,7 +45,7 @@ namespace Configuration
             get { return _config; }
         }
 
-        public TrackManager Context
+        public TrackManager TrackManager
         {
             get { return _tracks; }
         }
@@ -53,7 +53,7 @@ namespace Configuration
         public TrackEngine(AppConfig initialConfig)
         {
             _config = initialConfig;
-            Context.SetSettings(initialConfig.Tracker);
+            TrackManager.SetSettings(initialConfig.Tracker);
 
             for (int i = 0; i < initialConfig.Sensors.Count; i++)
                 _instances.Add(CreateInstance(initialConfig.Sensors[i], i));
@@ -129,33 +129,33 @@ namespace Configuration
             GetProcessor(index)?.Stop();
         }
 
-        public void AddEmitter(ScreenConfig screen)
+        public void AddScreen(ScreenConfig screen)
         {
             lock (_screensLock) { Project.Screens.Add(screen); }
         }
 
-        public void RemoveEmitter(int index)
+        public void RemoveScreen(int index)
         {
             lock (_screensLock) { if (index >= 0 && index < Project.Screens.Count) Project.Screens.RemoveAt(index); }
         }
 
-        public void ReplaceEmitter(int index, ScreenConfig screen)
+        public void ReplaceScreen(int index, ScreenConfig screen)
         {
             lock (_screensLock) { if (index >= 0 && index < Project.Screens.Count) Project.Screens[index] = screen; }
         }
 
-        public int ShapeCount
+        public int ZoneCount
         {
             get { lock (_zonesLock) return Project.Zones.Count; }
         }
 
-        public SensorZone? GetShape(int index)
+        public SensorZone? GetZone(int index)
         {
             lock (_zonesLock) return (index >= 0 && index < Project.Zones.Count) ? Project.Zones[index] : null;
         }
 
         /// <summary>Zones are replaced as a whole list so readers never see a list being modified.</summary>
-        public void AddShape(SensorZone zone)
+        public void AddZone(SensorZone zone)
         {
             lock (_zonesLock)
             {
@@ -163,7 +163,7 @@ namespace Configuration
             }
         }
 
-        public void RemoveShape(int index)
+        public void RemoveZone(int index)
         {
             lock (_zonesLock)
             {
@@ -174,7 +174,7 @@ namespace Configuration
             }
         }
 
-        public void ReplaceShape(int index, SensorZone zone)
+        public void ReplaceZone(int index, SensorZone zone)
         {
             lock (_zonesLock)
             {
@@ -193,26 +193,26 @@ namespace Configuration
                 OutputConfig output = Project.Output;
                 if (output.TuioEnabled)
                 {
-                    (_zoneOutput ?? (_zoneOutput = new ZoneOutput(output))).SetConfig(output);
+                    (_tuioOutput ?? (_tuioOutput = new ZoneOutput(output))).SetConfig(output);
                 }
-                else { _zoneOutput?.Dispose(); _zoneOutput = null; }
+                else { _tuioOutput?.Dispose(); _tuioOutput = null; }
 
                 if (output.RawOscEnabled)
                 {
-                    (_recordOutput ?? (_recordOutput = new RecordOutput(output))).SetConfig(output);
+                    (_rawOscOutput ?? (_rawOscOutput = new RecordOutput(output))).SetConfig(output);
                 }
-                else { _recordOutput?.Dispose(); _recordOutput = null; }
+                else { _rawOscOutput?.Dispose(); _rawOscOutput = null; }
 
                 if (output.TouchEnabled)
                 {
-                    (_previewOutput ?? (_previewOutput = new PreviewOutput(output))).SetConfig(output);
+                    (_touchOutput ?? (_touchOutput = new PreviewOutput(output))).SetConfig(output);
                 }
-                else { _previewOutput?.Dispose(); _previewOutput = null; }
+                else { _touchOutput?.Dispose(); _touchOutput = null; }
 
                 _outputs.Clear();
-                if (_zoneOutput != null) _outputs.Add(_zoneOutput);
-                if (_recordOutput != null) _outputs.Add(_recordOutput);
-                if (_previewOutput != null) _outputs.Add(_previewOutput);
+                if (_tuioOutput != null) _outputs.Add(_tuioOutput);
+                if (_rawOscOutput != null) _outputs.Add(_rawOscOutput);
+                if (_touchOutput != null) _outputs.Add(_touchOutput);
                 _seenOutputErrors.Clear();
             }
         }
@@ -256,9 +256,9 @@ namespace Configuration
             }
             Monitor?.SetLiveState(liveCount > 0, dtSec);
 
-            var clusters = DebouncedObservations(nowTicks);
-            Context.SetSettings(Project.Tracker);
-            Context.Update(clusters, dtSec, nowTicks);
+            var clusters = MergedClusters(nowTicks);
+            TrackManager.SetSettings(Project.Tracker);
+            TrackManager.Update(clusters, dtSec, nowTicks);
 
             var (paths, tracks) = MapTracks(screens);
             DispatchOutputs(paths, screens);
@@ -267,7 +267,7 @@ namespace Configuration
         }
 
         /// <summary>Collects recent clusters of every enabled sensor and merges clusters closer than the configured distance.</summary>
-        private List<Cluster> DebouncedObservations(long nowTicks)
+        private List<Cluster> MergedClusters(long nowTicks)
         {
             var snapshot = new List<Cluster>();
             lock (_instancesLock)
@@ -282,8 +282,8 @@ namespace Configuration
                 }
             }
 
-            double required = Project.MergeWorldMm;
-            if (required <= 0 || snapshot.Count <= 1) return snapshot;
+            double mergeDistance = Project.MergeWorldMm;
+            if (mergeDistance <= 0 || snapshot.Count <= 1) return snapshot;
 
             var used = new bool[snapshot.Count];
             var merged = new List<Cluster>(snapshot.Count);
@@ -301,7 +301,7 @@ namespace Configuration
                 {
                     if (used[j]) continue;
                     var mean = new Vec2(sumX / count, sumY / count);
-                    if (mean.DistanceTo(snapshot[j].MeanPoint) > required) continue;
+                    if (mean.DistanceTo(snapshot[j].MeanPoint) > mergeDistance) continue;
                     used[j] = true;
                     sumX += snapshot[j].MeanPoint.X;
                     sumY += snapshot[j].MeanPoint.Y;
@@ -338,7 +338,7 @@ namespace Configuration
             int minHits = Project.Tracker.MinAgeToOutput;
             var paths = new List<LaserPath>();
             var tracks = new List<Track2>();
-            foreach (Track track in Context.GetTracks())
+            foreach (Track track in TrackManager.GetTracks())
             {
                 int bestScreen = -1;
                 Vec2 point = default;
@@ -382,7 +382,7 @@ namespace Configuration
             if (monitor != null && !monitor.Valid() || !IntegrityChecker.Verify()) paths = Array.Empty<LaserPath>();
             lock (_outputsLock)
             {
-                _previewOutput?.SetScreens(screens);
+                _touchOutput?.SetScreens(screens);
                 foreach (var output in _outputs)
                 {
                     try
@@ -457,7 +457,7 @@ namespace Configuration
             {
                 foreach (var output in _outputs) output.Dispose();
                 _outputs.Clear();
-                _zoneOutput = null; _recordOutput = null; _previewOutput = null;
+                _tuioOutput = null; _rawOscOutput = null; _touchOutput = null;
             }
         }
     }

@@ -408,10 +408,10 @@ public static class SelfTest
             long until = Environment.TickCount64 + 800;
             while (Environment.TickCount64 < until)
             {
-                pipeline.AddEmitter(new ScreenConfig { CenterX = 0, CenterY = 1850, WidthMm = 500, HeightMm = 500, SensorIndices = { 0, 1 } });
-                pipeline.RemoveEmitter(1);
-                pipeline.AddShape(new SensorZone { Mode = ZoneMode.Exclusion, CenterX = -1000, WidthMm = 100, HeightMm = 100, Sensors = { 0 } });
-                if (pipeline.ShapeCount > 4) pipeline.RemoveShape(0);
+                pipeline.AddScreen(new ScreenConfig { CenterX = 0, CenterY = 1850, WidthMm = 500, HeightMm = 500, SensorIndices = { 0, 1 } });
+                pipeline.RemoveScreen(1);
+                pipeline.AddZone(new SensorZone { Mode = ZoneMode.Exclusion, CenterX = -1000, WidthMm = 100, HeightMm = 100, Sensors = { 0 } });
+                if (pipeline.ZoneCount > 4) pipeline.RemoveZone(0);
             }
         });
         churn.Start();
@@ -449,7 +449,7 @@ public static class SelfTest
         pipeline.FrameReady += (r => { foreach (var ct in r.Tracks) {
             if (ct.LastFrame == 0) onA++; else if (ct.LastFrame == 1) onOther++; else if (ct.LastFrame == 2) onEmpty++; } });
         pipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
-        pipeline.AddEmitter(new ScreenConfig { Name = "", CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700 });
+        pipeline.AddScreen(new ScreenConfig { Name = "", CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700 });
         Thread.Sleep(1500);
         pipeline.Dispose();
         check("主ビュー 画面A にのみマージ", onA > 0, $"{onA}{StringCodec.Decode("eig9MC4zBRJCDApFJw==")}");
