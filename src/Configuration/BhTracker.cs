@@ -24,8 +24,8 @@ namespace Configuration
         public double speed;
         public double acceleration;
 
-        public double score;
-        public int level;
+        public double diameter;
+        public int sensorMask;
 
         public int hits;
         public int missCount;
@@ -131,8 +131,8 @@ namespace Configuration
                     position = o.MeanPoint,
                     anchor = o.MeanPoint,
                     velocity = new Vec2(0, 0),
-                    score = o.Diameter,
-                    level = o.ClusterId,
+                    diameter = o.Diameter,
+                    sensorMask = o.SensorMask,
                     rawVelocity = new Vec2(0, 0),
                     hits = 0,
                     missCount = 0,
@@ -199,8 +199,8 @@ namespace Configuration
             track.rawVelocity = rawVelocity;
             track.speed = rawVelocity.Length();
             track.acceleration = (track.speed - prevSpeed) / dt;
-            track.score = detection.Diameter;
-            track.level = detection.ClusterId;
+            track.diameter = detection.Diameter;
+            track.sensorMask = detection.SensorMask;
             track.hits++;
             track.missCount = 0;
             track.isMatched = true;

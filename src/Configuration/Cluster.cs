@@ -6,12 +6,12 @@ namespace Configuration
     public sealed class Cluster
     {
         public Vec2 Centroid;        // centroid
-        public Vec2 MeanPoint;       // centroid (alias)
+        public Vec2 MeanPoint;       // centroid on the stage
         public int PointCount;
         public double Diameter;
         public int FirstIndex;
         public int LastIndex;
-        public int SortKey;
-        public int ClusterId;
+        public int SensorIndex;
+        public int SensorMask;
     }
 }

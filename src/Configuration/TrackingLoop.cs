@@ -263,8 +263,8 @@ namespace Configuration
                 foreach (var cluster in detected)
                 {
                     cluster.MeanPoint = sensor.TransformPoint(cluster.Centroid);
-                    cluster.SortKey = sensorIndex;
-                    cluster.ClusterId = sensorBit;
+                    cluster.SensorIndex = sensorIndex;
+                    cluster.SensorMask = sensorBit;
                     if (ZoneEvaluator.IsPointAllowed(cluster.MeanPoint, zones, sensorIndex))
                         accepted.Add(cluster);
                 }

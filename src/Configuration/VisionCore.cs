@@ -296,7 +296,7 @@ namespace Configuration
                 double diameter = snapshot[i].Diameter;
                 int count = 1;
                 int points = snapshot[i].PointCount;
-                int ids = snapshot[i].ClusterId;
+                int sensorMask = snapshot[i].SensorMask;
                 for (int j = i + 1; j < snapshot.Count; j++)
                 {
                     if (used[j]) continue;
@@ -307,7 +307,7 @@ namespace Configuration
                     sumY += snapshot[j].MeanPoint.Y;
                     diameter = Math.Max(diameter, snapshot[j].Diameter);
                     points += snapshot[j].PointCount;
-                    ids |= snapshot[j].ClusterId;
+                    sensorMask |= snapshot[j].SensorMask;
                     count++;
                 }
                 merged.Add(new Cluster
@@ -315,7 +315,7 @@ namespace Configuration
                     MeanPoint = new Vec2(sumX / count, sumY / count),
                     Diameter = diameter,
                     PointCount = points,
-                    ClusterId = ids,
+                    SensorMask = sensorMask,
                 });
             }
             return merged;
@@ -346,7 +346,7 @@ namespace Configuration
                 double bestDistance = double.MaxValue;
                 foreach (var (index, mapper, mask) in mappers)
                 {
-                    if ((track.level & mask) != 0 && mapper.TryMapPoint(track.estimate, out Vec2 mapped))
+                    if ((track.sensorMask & mask) != 0 && mapper.TryMapPoint(track.estimate, out Vec2 mapped))
                     {
                         double distance = mapped.DistanceTo(ScreenCenter);
                         if (distance < bestDistance)
@@ -362,7 +362,7 @@ namespace Configuration
                 {
                     Id = track.Id,
                     Position = track.estimate,
-                    Extent = track.score,
+                    Extent = track.diameter,
                     IsConfirmed = track.isNew,
                     IsLost = track.isMatched,
                     Hits = track.hits,
@@ -370,7 +370,7 @@ namespace Configuration
                     Velocity = point,
                 });
                 if (bestScreen >= 0 && track.hits >= minHits)
-                    paths.Add(new LaserPath(track.Id, bestScreen, point.X, point.Y, local.X, local.Y, track.score));
+                    paths.Add(new LaserPath(track.Id, bestScreen, point.X, point.Y, local.X, local.Y, track.diameter));
             }
             return (paths, tracks);
         }
