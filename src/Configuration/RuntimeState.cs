@@ -25,13 +25,13 @@ namespace Configuration
     {
         public required int Index;
         public required string Label;
+        public required bool IsActive;
         public required bool IsEnabled;
-        public required bool IsSelected;
         public required SensorConfig Source;
         public required ScanSettings Geometry;
-        public Status Calibration;
-        public string? Note;
-        public double Timestamp;
+        public Status State;
+        public string? StatusMessage;
+        public double Fps;
         public SampleFrame? Scan;
         public (int Index, Vec2 Point)[] Points = System.Array.Empty<(int, Vec2)>();
         public IReadOnlyList<Cluster> Clusters = System.Array.Empty<Cluster>();
@@ -42,20 +42,20 @@ namespace Configuration
         public int Id;
         public Vec2 Position;
         public double Extent;
-        public bool IsConfirmed;
-        public bool IsLost;
+        public bool IsNew;
+        public bool IsMatched;
         public int Hits;
-        public Vec2 Velocity;
-        public int LastFrame = -1;
+        public Vec2 ScreenPoint;
+        public int Screen = -1;
     }
 
     public sealed class Recording
     {
         public required IReadOnlyList<ScanFrame> Frames;
         public required IReadOnlyList<Track2> Tracks;
-        public required IReadOnlyList<ScreenConfig> Alerts;
-        public required IReadOnlyList<SensorZone> Markers;
-        public double Duration;
-        public int Revision;
+        public required IReadOnlyList<ScreenConfig> Screens;
+        public required IReadOnlyList<SensorZone> Zones;
+        public double Fps;
+        public int LiveCount;
     }
 }

@@ -363,11 +363,11 @@ namespace Configuration
                     Id = track.Id,
                     Position = track.estimate,
                     Extent = track.diameter,
-                    IsConfirmed = track.isNew,
-                    IsLost = track.isMatched,
+                    IsNew = track.isNew,
+                    IsMatched = track.isMatched,
                     Hits = track.hits,
-                    LastFrame = bestScreen,
-                    Velocity = point,
+                    Screen = bestScreen,
+                    ScreenPoint = point,
                 });
                 if (bestScreen >= 0 && track.hits >= minHits)
                     paths.Add(new LaserPath(track.Id, bestScreen, point.X, point.Y, local.X, local.Y, track.diameter));
@@ -418,13 +418,13 @@ namespace Configuration
                     {
                         Index = loop.sensorIndex,
                         Label = loop.sensor.Name,
-                        IsEnabled = loop.IsActive(),
-                        IsSelected = loop.sensor.Enabled,
+                        IsActive = loop.IsActive(),
+                        IsEnabled = loop.sensor.Enabled,
                         Source = loop.sensor,
                         Geometry = loop.geometry,
-                        Calibration = loop.GetState(),
-                        Note = loop.StatusMessage,
-                        Timestamp = loop.GetSmoothedFps(),
+                        State = loop.GetState(),
+                        StatusMessage = loop.StatusMessage,
+                        Fps = loop.GetSmoothedFps(),
                         Scan = result?.Frame,
                         Points = result?.points ?? Array.Empty<(int, Vec2)>(),
                         Clusters = clusters ?? Array.Empty<Cluster>(),
@@ -436,10 +436,10 @@ namespace Configuration
             {
                 Frames = frames,
                 Tracks = tracks,
-                Alerts = screens,
-                Markers = zones,
-                Duration = _pumpFps,
-                Revision = live,
+                Screens = screens,
+                Zones = zones,
+                Fps = _pumpFps,
+                LiveCount = live,
             };
         }
 

@@ -133,10 +133,10 @@ public partial class MainWindow : Window
 
     private void ShowStatus(Recording r)
     {
-        TxtStatus.Text = $"{r.Duration:0} fps  ·  {r.Revision} live  ·  {r.Tracks.Count} contacts";
+        TxtStatus.Text = $"{r.Fps:0} fps  ·  {r.LiveCount} live  ·  {r.Tracks.Count} contacts";
         for (int i = 0; i < r.Frames.Count && i < LstSensors.Items.Count; i++)
         {
-            if (LstSensors.Items[i] is string item && !item.EndsWith($"[{r.Frames[i].Calibration}]"))
+            if (LstSensors.Items[i] is string item && !item.EndsWith($"[{r.Frames[i].State}]"))
             {
                 RefreshSensors();
                 break;

@@ -395,7 +395,7 @@ public static class SelfTest
         {
             Interlocked.Increment(ref frames);
             maxContacts = Math.Max(maxContacts, r.Tracks.Count);
-            foreach (var ct in r.Tracks) { ids.Add(ct.Id); if (ct.LastFrame >= 0) onScreen++; }
+            foreach (var ct in r.Tracks) { ids.Add(ct.Id); if (ct.Screen >= 0) onScreen++; }
         });
         pipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
         pipeline.ProcessAsync(1, default).GetAwaiter().GetResult();
@@ -447,7 +447,7 @@ public static class SelfTest
         var pipeline = new TrackEngine(settings);
         int onA = 0, onOther = 0, onEmpty = 0;
         pipeline.FrameReady += (r => { foreach (var ct in r.Tracks) {
-            if (ct.LastFrame == 0) onA++; else if (ct.LastFrame == 1) onOther++; else if (ct.LastFrame == 2) onEmpty++; } });
+            if (ct.Screen == 0) onA++; else if (ct.Screen == 1) onOther++; else if (ct.Screen == 2) onEmpty++; } });
         pipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
         pipeline.AddScreen(new ScreenConfig { Name = "", CenterX = 0, CenterY = 1850, WidthMm = 1800, HeightMm = 700 });
         Thread.Sleep(1500);
@@ -472,7 +472,7 @@ public static class SelfTest
 
         var legacyPipeline = new TrackEngine(legacy);
         int onLegacy = 0;
-        legacyPipeline.FrameReady += (r => { foreach (var ct in r.Tracks) { if (ct.LastFrame == 0) onLegacy++; } });
+        legacyPipeline.FrameReady += (r => { foreach (var ct in r.Tracks) { if (ct.Screen == 0) onLegacy++; } });
         legacyPipeline.ProcessAsync(0, default).GetAwaiter().GetResult();
         Thread.Sleep(1500);
         legacyPipeline.Dispose();

@@ -17,11 +17,11 @@ public class SourceTests
         await engine.ProcessAsync(1, default);
         Assert.Equal(Status.Running, engine.GetProcessor(1)!.GetState());
 
-        Assert.True(await Helpers.WaitUntil(() => last?.Tracks.Count(t => t.LastFrame == 0) >= 2));
+        Assert.True(await Helpers.WaitUntil(() => last?.Tracks.Count(t => t.Screen == 0) >= 2));
         await Task.Delay(500);
         var tracks = last!.Tracks;
         Assert.Equal(2, tracks.Count);
-        Assert.All(tracks, t => Assert.Equal(0, t.LastFrame));
+        Assert.All(tracks, t => Assert.Equal(0, t.Screen));
         Assert.Equal(2, tracks.Select(t => t.Id).Distinct().Count());
     }
 
@@ -39,7 +39,7 @@ public class SourceTests
         lock (seen)
         {
             Assert.NotEmpty(seen);
-            Assert.All(seen, t => Assert.Equal(1, t.LastFrame));
+            Assert.All(seen, t => Assert.Equal(1, t.Screen));
             Assert.All(seen, t => Assert.True(t.Position.X > 0, t.Position.ToString()));
         }
     }
