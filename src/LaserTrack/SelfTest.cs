@@ -55,12 +55,12 @@ public static class SelfTest
     {
         // このテストは種別切替で入力欄が反映されることを固定化する。
         var eth = new SensorConfig { SensorType = Alignment.Center };
-        var dlgTim = new LaserTrack.Ui.SensorEditDialog(eth, StringCodec.Decode("Lg=="), () => { });
-        check("Eth種 初期化で Eth パネル visible", dlgTim.PanelEth.Visibility == System.Windows.Visibility.Visible && dlgTim.PanelSerial.Visibility == System.Windows.Visibility.Collapsed, "");
+        var ethDialog = new LaserTrack.Ui.SensorEditDialog(eth, StringCodec.Decode("Lg=="), () => { });
+        check("Eth種 初期化で Eth パネル visible", ethDialog.PanelEth.Visibility == System.Windows.Visibility.Visible && ethDialog.PanelSerial.Visibility == System.Windows.Visibility.Collapsed, "");
 
-        var s05 = new SensorConfig { SensorType = Alignment.Right };
-        var dlg05 = new LaserTrack.Ui.SensorEditDialog(s05, StringCodec.Decode("Lg=="), () => { });
-        check("TiM5 初期化で Serial パネル visible", dlg05.PanelSerial.Visibility == System.Windows.Visibility.Visible && dlg05.PanelEth.Visibility == System.Windows.Visibility.Collapsed, "");
+        var serial = new SensorConfig { SensorType = Alignment.Right };
+        var serialDialog = new LaserTrack.Ui.SensorEditDialog(serial, StringCodec.Decode("Lg=="), () => { });
+        check("TiM5 初期化で Serial パネル visible", serialDialog.PanelSerial.Visibility == System.Windows.Visibility.Visible && serialDialog.PanelEth.Visibility == System.Windows.Visibility.Collapsed, "");
     }
 
     static void TestUpdater(System.Action<string, bool, string> check)
