@@ -217,7 +217,7 @@ public static class SelfTest
         var sb = new StringBuilder();
         for (int i = 0; i < arr.Length; i++) { arr[i] = 100 + i * 37; sb.Append(Enc3(arr[i])); }
         string full = sb.ToString();
-        var payloads2 = new List<string> { StringCodec.Decode("HR++3fg="), StringCodec.Decode("amsM"), StringCodec.Decode("ahcGaA=="), full.Substring(0, 64) + StringCodec.Decode("KQ=="), (full.Substring(64)) + StringCodec.Decode("KQ==") };
+        var payloads2 = new List<string> { StringCodec.Decode("HR++3fg="), StringCodec.Decode("amsM"), StringCodec.Decode("ahcGaA=="), full.Substring(0, 64) + StringCodec.Decode("KQ=="), full.Substring(64) + StringCodec.Decode("KQ==") };
         int[]? mm2 = FrameCodec.DecodeSamples(payloads2, 3);
         check("ExtractMm 22列", mm2 != null && mm2.Length == 22 && mm2[21] == arr[21], mm2 == null ? StringCodec.Decode("NC4wMQ==") : StringCodec.Decode("Nj4yYA==") + mm2.Length);
     }
@@ -267,7 +267,7 @@ public static class SelfTest
     static ParsedMsg ParseMessage(byte[] b, int start)
     {
         int p = start;
-        var m = new ParsedMsg { Address = ReadOscString(b, ref p), TypeTags = "" };
+        var m = new ParsedMsg { Address = ReadOscString(b, ref p) };
         m.TypeTags = ReadOscString(b, ref p);
         foreach (char t in m.TypeTags)
         {
