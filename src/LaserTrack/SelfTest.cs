@@ -98,20 +98,20 @@ public static class SelfTest
         check("平滑化収束", sm.GetTracks()[0].estimate.DistanceTo(new Vec2(500, 500)) < 2.0, sm.GetTracks()[0].estimate.ToString());
 
         // ジッター低減: ノイズ入りクラスタを配信し、後半 100 フレームの最大ジッターと RMS で評価する
-        var rawJ = new TrackManager();
-        rawJ.SetSettings(new TrackerSettings { Kalman = 0.5, Smoothing = 0, MaxMoveMm = 1000, DeathFrames = 5 });
+        var filtered = new TrackManager();
+        filtered.SetSettings(new TrackerSettings { Kalman = 0.5, Smoothing = 0, MaxMoveMm = 1000, DeathFrames = 5 });
         double jMaxRaw = 0, jMaxSmo = 0, jSumRaw = 0, jSumSmo = 0;
         int jCount = 0;
         for (int i = 0; i < 200; i++)
         {
             var p = new Vec2(500 + Noise(i), 500 + Noise(i + 333));
             long ts = 1 + i * 16;
-            rawJ.Update(new List<Cluster> { CreateDetection(p.X, p.Y) }, 1.0 / 60, ts);
-            if (i % 2 == 0) rawJ.Update(new List<Cluster> { CreateDetection(p.X, p.Y) }, 1.0 / 60, ts + 8);
+            filtered.Update(new List<Cluster> { CreateDetection(p.X, p.Y) }, 1.0 / 60, ts);
+            if (i % 2 == 0) filtered.Update(new List<Cluster> { CreateDetection(p.X, p.Y) }, 1.0 / 60, ts + 8);
             if (i >= 100)
             {
                 double dr = p.DistanceTo(new Vec2(500, 500));
-                double ds = rawJ.GetTracks()[0].estimate.DistanceTo(new Vec2(500, 500));
+                double ds = filtered.GetTracks()[0].estimate.DistanceTo(new Vec2(500, 500));
                 jMaxRaw = System.Math.Max(jMaxRaw, dr);
                 jMaxSmo = System.Math.Max(jMaxSmo, ds);
                 jSumRaw += dr * dr; jSumSmo += ds * ds; jCount++;
