@@ -124,7 +124,7 @@ namespace Configuration
             return GetProcessor(index)?.StartAsync(token) ?? Task.CompletedTask;
         }
 
-        public void ResetProcessor(int index)
+        public void StopProcessor(int index)
         {
             GetProcessor(index)?.Stop();
         }

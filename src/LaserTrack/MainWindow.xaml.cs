@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 
     private void Start_Click(object s, RoutedEventArgs e) { if (Selected >= 0) StartSensor(Selected); }
 
-    private void Stop_Click(object s, RoutedEventArgs e) { if (Selected >= 0) { _engine.ResetProcessor(Selected); RefreshSensors(); } }
+    private void Stop_Click(object s, RoutedEventArgs e) { if (Selected >= 0) { _engine.StopProcessor(Selected); RefreshSensors(); } }
 
     private void Add_Click(object s, RoutedEventArgs e)
     {

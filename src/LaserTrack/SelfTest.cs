@@ -518,7 +518,7 @@ public static class SelfTest
         check("再接続 フレーム取り直し (DataStream 再購読)", src.Result != null, "");
 
         // 停止後は Idle に戻る
-        pipeline.ResetProcessor(0);
+        pipeline.StopProcessor(0);
         Thread.Sleep(1500);
         check("再接続 [停止指示] の後に状態が 未 + 既定行先に戻る なし", src.GetState() == Status.Idle, src.GetState().ToString());
         pipeline.Dispose();

@@ -66,7 +66,7 @@ public class OutputTests
         {
             await engine.ProcessAsync(0, default);
             Assert.True(await Helpers.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length > 20));
-            engine.ResetProcessor(0);
+            engine.StopProcessor(0);
             await Task.Delay(1000);
         }
         var lines = File.ReadAllLines(log).Select(l => l.Split(' ')).ToList();

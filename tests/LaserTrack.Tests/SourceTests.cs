@@ -64,7 +64,7 @@ public class SourceTests
         first.Dispose();
         Assert.Equal(logged, Volatile.Read(ref started));
 
-        engine.ResetProcessor(0);
+        engine.StopProcessor(0);
         await Task.Delay(1200);
         Assert.Equal(Status.Idle, loop.GetState());
         Assert.Null(loop.Transport);
